@@ -50,8 +50,7 @@ internal partial class Program
                 ReadPressureTemp(pressureTempDevice);
                 ReadAccGyroTemp(accGyroTempDevice);
 
-                // Numbers are formatted with the current culture, so a locale that uses a comma as
-                // the decimal separator would produce invalid JSON.
+                System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
                 byte[] buffer = Encoding.UTF8.GetBytes("{" + 
                     $"\"TGyro\": {TGyro}," +
                     $"\r\n\"X\": {X}, " +
