@@ -15,6 +15,8 @@ internal partial class Program
 
     static async Task Main(string[] args)
     {
+        System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
+
         // Initialize I2C devices
         using var pressureTempDevice = I2cDevice.Create(new I2cConnectionSettings(3, 0x5D)); // P, T (2, 6)
         using var accGyroTempDevice = I2cDevice.Create(new I2cConnectionSettings(3, 0x6B));  // T, X, Y, Z, XX, YY, ZZ (0, 8-26)
@@ -50,7 +52,6 @@ internal partial class Program
                 ReadPressureTemp(pressureTempDevice);
                 ReadAccGyroTemp(accGyroTempDevice);
 
-                System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
                 byte[] buffer = Encoding.UTF8.GetBytes("{" + 
                     $"\"TGyro\": {TGyro}," +
                     $"\r\n\"X\": {X}, " +
