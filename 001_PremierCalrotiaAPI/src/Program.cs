@@ -26,7 +26,7 @@ namespace PremierCalrotiaAPI
                         using (var call = new System.IO.StreamReader(ctx.Request.InputStream))
                         {
                             var data = await call.ReadToEndAsync();
-                            if (!Int32.TryParse(data, out var channel))
+                            if (!Int32.TryParse(data, out var channel) || channel < 1 || channel > 256)
                             {
                                 ctx.Response.StatusCode = 400;
                                 ctx.Response.Close();
@@ -45,6 +45,11 @@ namespace PremierCalrotiaAPI
                         {
                             await writer.WriteAsync("Pulse");
                         }
+                    }
+                    else
+                    {
+                        ctx.Response.StatusCode = 400;
+                        ctx.Response.Close();
                     }
                 }
             }

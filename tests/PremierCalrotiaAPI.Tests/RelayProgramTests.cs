@@ -14,6 +14,7 @@ public class RelayProgramTests
 
         var rejected = run.Send(HttpMethod.Post, "http://localhost:60000/", "abc");
         Assert.Equal(HttpStatusCode.BadRequest, rejected.StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, run.Send(HttpMethod.Get, "http://localhost:60000/", null).StatusCode);
         Assert.Empty(run.Writes());
 
         var pulsed = run.Send(HttpMethod.Post, "http://localhost:60000/", "3");
