@@ -10,22 +10,22 @@ namespace PremierCalrotiaAPI
     {
         async static Task Main(string[] args)
         {
-            var rele = I2cDevice.Create(new I2cConnectionSettings(1, 33));
-            var umpe = I2cDevice.Create(new I2cConnectionSettings(1, 32));
+            var relay = I2cDevice.Create(new I2cConnectionSettings(1, 33));
+            var pulse = I2cDevice.Create(new I2cConnectionSettings(1, 32));
 
-            using (var incomingConn = new HttpListener())
+            using (var listener = new HttpListener())
             {
-                incomingConn.Prefixes.Add("http://*:60000/");
-                incomingConn.Start();
+                listener.Prefixes.Add("http://*:60000/");
+                listener.Start();
 
                 while (true)
                 {
-                    var ctx = await incomingConn.GetContextAsync();
+                    var ctx = await listener.GetContextAsync();
                     if (ctx.Request.HasEntityBody)
                     {
-                        using (var call = new System.IO.StreamReader(ctx.Request.InputStream))
+                        using (var reader = new System.IO.StreamReader(ctx.Request.InputStream))
                         {
-                            var data = await call.ReadToEndAsync();
+                            var data = await reader.ReadToEndAsync();
                             if (!Int32.TryParse(data, out var channel) || channel < 1 || channel > 256)
                             {
                                 ctx.Response.StatusCode = 400;
@@ -33,13 +33,13 @@ namespace PremierCalrotiaAPI
                                 continue;
                             }
                             await Task.Delay(50);
-                            rele.WriteByte((byte)(channel - 1));
+                            relay.WriteByte((byte)(channel - 1));
                             await Task.Delay(500);
-                            umpe.WriteByte(4);
+                            pulse.WriteByte(4);
                             await Task.Delay(200);
-                            umpe.WriteByte(0);
+                            pulse.WriteByte(0);
                             await Task.Delay(200);
-                            rele.WriteByte(9);
+                            relay.WriteByte(9);
                         }
                         using (System.IO.StreamWriter writer = new System.IO.StreamWriter(ctx.Response.OutputStream))
                         {
