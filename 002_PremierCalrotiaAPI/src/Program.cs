@@ -41,7 +41,7 @@ internal partial class Program
                 // it contains.
                 using (StreamReader reader = new StreamReader(context.Request.InputStream, context.Request.ContentEncoding))
                 {
-                    var message = await reader.ReadToEndAsync();
+                    await reader.ReadToEndAsync();
                 }
 
                 context.Response.Headers.Add("Access-Control-Allow-Origin", "*");
@@ -67,8 +67,6 @@ internal partial class Program
                 context.Response.ContentLength64 = buffer.Length;
                 await context.Response.OutputStream.WriteAsync(buffer, 0, buffer.Length);
                 context.Response.Close();
-
-                buffer = null;
             }
             else
             {
@@ -81,8 +79,6 @@ internal partial class Program
                 await context.Response.OutputStream.WriteAsync(messageBuffer, 0, 0);
 
                 context.Response.Close();
-
-                messageBuffer = null;
             }
         }
     }
